@@ -1,0 +1,7 @@
+namespace JalraVel.Models;
+
+public enum ApplicationUiMode
+{
+    Simple,
+    Developer
+}

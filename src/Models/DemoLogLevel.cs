@@ -1,0 +1,9 @@
+namespace JalraVel.Models;
+
+public enum DemoLogLevel
+{
+    Debug,
+    Info,
+    Warn,
+    Error
+}

@@ -1,0 +1,8 @@
+namespace JalraVel.Models;
+
+public enum DeviceMetadataQueryStatus
+{
+    Success,
+    ResponseTimeout,
+    InvalidResponse
+}

@@ -1,0 +1,10 @@
+namespace JalraVel.Models;
+
+public enum UpdateMode
+{
+    Hjcpkg,
+    Type701,
+    Hm06,
+    FlashWrite,
+    FlashDelete
+}

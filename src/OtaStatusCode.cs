@@ -1,0 +1,10 @@
+namespace JalraVel.Services;
+
+public enum OtaStatusCode
+{
+    Disconnected,
+    Connected,
+    Upgrading,
+    UpgradeSuccess,
+    UpgradeFailed
+}
