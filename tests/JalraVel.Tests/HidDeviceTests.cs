@@ -118,6 +118,7 @@ public sealed class HidDeviceTests : IDisposable
     {
         Connect();
         using var cancellation = new CancellationTokenSource();
+        // Stops the upgrade between its two data pages, holding the read thread until it is done.
         _session.ProgressChanged += (_, percent) =>
         {
             if (percent != 50)
@@ -125,7 +126,7 @@ public sealed class HidDeviceTests : IDisposable
             if (how == "token")
                 cancellation.Cancel();
             else if (how == "cancel")
-                _ = _session.CancelUpgradeAsync();
+                _session.CancelUpgradeAsync().GetAwaiter().GetResult();
             else
                 _session.Disconnect();
         };
