@@ -9,7 +9,7 @@ namespace JalraVel.Services;
 /// </summary>
 public static class OtaProtocol
 {
-    public const int MaxFlashPathLength = 52;
+    private const int MaxFlashPathLength = 52;
     private const int FilePageSize = 52;
 
     public enum OtaCommand : byte

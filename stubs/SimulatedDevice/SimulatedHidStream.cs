@@ -18,6 +18,7 @@ public sealed class SimulatedHidStream : HidStream
     private OtaUpdateIndex _updateIndex;
     private uint _fileSize;
     private uint _checksum;
+    private string _flashPath = string.Empty;
 
     public SimulatedHidStream(SimulatedHidDevice device)
         : base(device)
@@ -27,9 +28,6 @@ public sealed class SimulatedHidStream : HidStream
 
     public override int ReadTimeout { get; set; } = Timeout.Infinite;
     public override int WriteTimeout { get; set; } = Timeout.Infinite;
-
-    /// <summary>The flash path of the last file info, kept as the device received it.</summary>
-    public string FlashPath { get; private set; } = string.Empty;
 
     public override int Read(byte[] buffer, int offset, int count)
     {
@@ -80,7 +78,7 @@ public sealed class SimulatedHidStream : HidStream
                 _updateIndex = (OtaUpdateIndex)data[0];
                 _fileSize = BitConverter.ToUInt32(data, 1);
                 _checksum = BitConverter.ToUInt32(data, 5);
-                FlashPath = System.Text.Encoding.ASCII.GetString(data, 9, data.Length - 9);
+                _flashPath = System.Text.Encoding.ASCII.GetString(data, 9, data.Length - 9);
                 _image.SetLength(0);
                 if (_fileSize == 0)
                     Send(OtaCommand.NotifyUpdateState, 0);
