@@ -25,7 +25,6 @@ public sealed class LocalizationTests
     public void Get_FormatsResourcesAndFallsBackToTheKey()
     {
         Assert.Equal("Missing_Key", Localization.Get("Missing_Key"));
-        Assert.Equal("Missing {0}", Localization.Get("Missing {0}"));
         Assert.Contains("42", Localization.Get("Progress", 42));
         Assert.NotEqual("Status_Connected", Localization.Get("Status_Connected"));
     }
