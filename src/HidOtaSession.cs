@@ -309,9 +309,10 @@ public sealed class HidOtaSession : IHidOtaSession, IDisposable
             return;
         }
 
-        await SendPacketAsync(OtaProtocol.BuildReturnUpdateInfo(_firmwareBytes, _currentRequest.UpdateIndex, _currentRequest.FlashPath), OtaProtocol.OtaCommand.ReturnGetFileInfo).ConfigureAwait(false);
+        var request = _currentRequest;
+        await SendPacketAsync(OtaProtocol.BuildReturnUpdateInfo(_firmwareBytes, request.UpdateIndex, request.FlashPath), OtaProtocol.OtaCommand.ReturnGetFileInfo).ConfigureAwait(false);
         ProgressChanged?.Invoke(this, 3);
-        _logService.Info("SYSTEM", $"已返回固件信息，类型: {_currentRequest.UpdateIndex}，总页数: {_totalPageCount}");
+        _logService.Info("SYSTEM", $"已返回固件信息，类型: {request.UpdateIndex}，总页数: {_totalPageCount}");
     }
 
     private async Task HandleGetFileDataAsync(byte[] payload)

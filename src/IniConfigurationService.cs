@@ -210,13 +210,12 @@ public sealed class IniConfigurationService
                     }
                 }
 
-                // resolvedPaths[0] exists here because inputPaths is non-empty. A path that throws
-                // during resolution is simply skipped, though, so the two lists can differ in
-                // length.
+                // A path that throws during resolution is skipped, so resolvedPaths can be shorter
+                // than inputPaths, or empty.
                 options.Upgrade.FilePaths = inputPaths;
                 options.Upgrade.ResolvedFilePaths = resolvedPaths;
                 options.Upgrade.FilePath = inputPaths[0];
-                options.Upgrade.ResolvedFilePath = resolvedPaths[0];
+                options.Upgrade.ResolvedFilePath = resolvedPaths.FirstOrDefault() ?? string.Empty;
             }
         }
 

@@ -111,17 +111,19 @@ public sealed class HidDeviceTests : IDisposable
     }
 
     [Theory]
-    [InlineData("token", "升级已取消")]
-    [InlineData("cancel", "收到取消请求")]
-    [InlineData("disconnect", "设备已断开连接")]
-    public async Task Stopping_ARunningUpgrade_CompletesItAsFailed(string how, string reason)
+    [InlineData("token", 50, "升级已取消")]
+    [InlineData("cancel", 50, "收到取消请求")]
+    [InlineData("disconnect", 50, "设备已断开连接")]
+    [InlineData("token", 3, "升级已取消")]
+    public async Task Stopping_ARunningUpgrade_CompletesItAsFailed(string how, int stopAt, string reason)
     {
         Connect();
         using var cancellation = new CancellationTokenSource();
-        // Stops the upgrade between its two data pages, holding the read thread until it is done.
+        // Stops the upgrade after the file info (3) or between its two data pages (50), holding
+        // the read thread until it is done.
         _session.ProgressChanged += (_, percent) =>
         {
-            if (percent != 50)
+            if (percent != stopAt)
                 return;
             if (how == "token")
                 cancellation.Cancel();
@@ -136,6 +138,10 @@ public sealed class HidDeviceTests : IDisposable
         await _finished.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(reason, _session.LastUpgradeFailureReason);
         Assert.DoesNotContain(95, _progress);
+        // The device's exit acknowledgement is handled only after the report that was stopped.
+        if (how != "disconnect")
+            Assert.True(SpinWait.SpinUntil(() => _log.GetEntries().Any(entry => entry.Message == "设备已退出升级模式。"), 5000));
+        Assert.DoesNotContain(_log.GetEntries(), entry => entry.Level == DemoLogLevel.Error);
     }
 
     private void Connect()

@@ -139,6 +139,10 @@ public sealed class IniConfigurationServiceTests : IDisposable
         options.Upgrade = new UpgradeOptions { Type = UpdateMode.FlashDelete, FlashPath = new string('x', 60) };
         Assert.Contains(service.Validate(options), error => error.StartsWith("Flash 路径不能超过 52 个字符"));
 
+        // A path that cannot be resolved is reported, not thrown.
+        options.Upgrade = new UpgradeOptions { Type = UpdateMode.Hm06, FilePath = "fw\0.bin" };
+        Assert.Contains(service.Validate(options), error => error.StartsWith("Upgrade.FilePath 无效"));
+
         Assert.Throws<InvalidDataException>(() => service.Save(options));
         Assert.False(File.Exists(service.ConfigurationPath));
     }
