@@ -129,7 +129,7 @@ public sealed class HidOtaSession : IHidOtaSession, IDisposable
             _firmwareBytes = bytes;
             // Files are sent in 52-byte pages. For example, 100 bytes gives ceil(100 / 52) = 2
             // pages, and an empty FlashDelete payload gives 0 pages.
-            _totalPageCount = (int)Math.Ceiling(_firmwareBytes.Length / 52.0);
+            _totalPageCount = (int)Math.Ceiling(_firmwareBytes.Length / (double)OtaProtocol.FilePageSize);
             _upgradeFinished = false;
             _lastUpgradeFailureReason = null;
             _resultTimeoutCts?.Cancel();
@@ -325,7 +325,7 @@ public sealed class HidOtaSession : IHidOtaSession, IDisposable
         }
 
         var pageIndex = OtaProtocol.LittleEndianBytesToInt(payload[0], payload[1]);
-        await SendPacketAsync(OtaProtocol.BuildReturnPagedUpdateFileData(_firmwareBytes, pageIndex, 52), OtaProtocol.OtaCommand.ReturnFileData).ConfigureAwait(false);
+        await SendPacketAsync(OtaProtocol.BuildReturnPagedUpdateFileData(_firmwareBytes, pageIndex, OtaProtocol.FilePageSize), OtaProtocol.OtaCommand.ReturnFileData).ConfigureAwait(false);
         // With zero pages, for example FlashDelete, no data progress is reported.
         if (_totalPageCount > 0)
         {

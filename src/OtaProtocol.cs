@@ -10,7 +10,7 @@ namespace JalraVel.Services;
 public static class OtaProtocol
 {
     private const int MaxFlashPathLength = 52;
-    private const int FilePageSize = 52;
+    public const int FilePageSize = 52;
 
     public enum OtaCommand : byte
     {
